@@ -96,6 +96,67 @@ namespace Minomex.Editor
 
         #endregion
 
+        #region constructor
+
+        /// <summary>
+        /// Starts with no text, plain-text highlighting and the default font and colours.
+        /// </summary>
+        public EditBox()
+        {
+            this.InitializeComponent();
+            this.CreateContextMenu();
+
+            this.fileAgent = new FileAgent();
+            this.LoadLines();
+            this.selection = new Selection();
+            this.marker = new Selection();
+            this.caret = new Caret();
+            this.undoStack = new ArrayList();
+            this.undoStackSize = 100;
+            this.segments = new ArrayList[0];
+            this.separators = HighlightStyles.GetSeparators(Styles.NONE);
+            this.highlightDescriptors = HighlightStyles.GetHighlightDescriptors(Styles.NONE);
+
+            this.defaultFont = HighlightStyles.DefaultFont;
+            this.foregroundColor = SystemColors.WindowText;
+            this.fontBrush = new SolidBrush(this.foregroundColor);
+            this.backgroundColor = SystemColors.Window;
+            this.backgroundBrush = new SolidBrush(this.backgroundColor);
+            this.selectionColor = Color.LightSteelBlue;
+            this.selectionBrush = new SolidBrush(this.selectionColor);
+            this.markerBrush = new SolidBrush(Color.FromArgb(96, Color.Orange));
+            this.lineNumbersColor = Color.Gray;
+            this.lineNumbersBrush = new SolidBrush(this.lineNumbersColor);
+            this.licenseBrush = new SolidBrush(Color.FromArgb(128, Color.Gray));
+            this.licenseFont = new Font("Tahoma", 8.25f);
+            this.menuBackgroundBrush = new SolidBrush(SystemColors.Menu);
+            this.menuSideBrush = new SolidBrush(SystemColors.Control);
+            this.menuActiveFontBrush = new SolidBrush(SystemColors.MenuText);
+            this.menuSelectedBrush = new SolidBrush(Color.LightSteelBlue);
+
+            this.textPaintingFormat = new StringFormat(StringFormat.GenericTypographic);
+            this.textPaintingFormat.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces;
+            this.formatRectangle = new RectangleF(0, 0, 1000000, 1000);
+            this.controlGraphics = this.CreateGraphics();
+            this.characterWidth = this.CalculateCharacterWidth();
+            this.AnalyzeFonts();
+            this.CalculateLineHeight();
+            this.leftOffset = 4;
+            this.TabLength = 4;
+
+            this.parsingThreadStart = new ThreadStart(this.ParseAll);
+            this.scrollTimer = new System.Windows.Forms.Timer(this.components);
+            this.scrollTimer.Interval = 100;
+            this.scrollTimer.Tick += new EventHandler(this.scrollTimer_Tick);
+
+            this.autoCompleteList = new AutoCompleteList();
+            this.autoCompleteList.Visible = false;
+            this.autoCompleteList.KeyPress += new KeyPressEventHandler(this.autoCompleteForm_KeyPress);
+            this.Controls.Add(this.autoCompleteList);
+        }
+
+        #endregion
+
         #region events
 
         public event EventHandler TextModified
@@ -376,6 +437,34 @@ namespace Minomex.Editor
             // parsed.
             this.numberOfVisibleLines = this.Height / this.lineHeight + 1;
             base.OnResize(e);
+        }
+
+        /// <summary>
+        /// A left press places the caret and starts a mouse selection there; a right press keeps
+        /// caret and selection for the context menu.
+        /// </summary>
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            if (e.Button == MouseButtons.Left)
+            {
+                this.Focus();
+                int line = 0;
+                int column = 0;
+                this.FindPosition(e.X, e.Y, ref line, ref column);
+                this.caret.Line = line;
+                this.caret.Column = column;
+                this.selection.Clear(line, column);
+                this.mouseStartPoint = new Point(line, column);
+                this.isMouseDown = true;
+                this.blinkTimer.Enabled = false;
+                this.paintCaret = true;
+                this.Invalidate();
+                if (this.onPositionChanged != null)
+                {
+                    this.onPositionChanged(this, new EventArgs());
+                }
+            }
+            base.OnMouseDown(e);
         }
 
         protected override void OnMouseUp(MouseEventArgs e)
@@ -1740,6 +1829,102 @@ namespace Minomex.Editor
         }
 
         /// <summary>
+        /// Moves the caret for an arrow, Home, End, PageUp or PageDown key. With Shift the
+        /// selection runs from its anchor, the end that the caret is not on, to the caret;
+        /// without Shift it is cleared at the caret.
+        /// </summary>
+        private void ProcessCaretPosition(Keys key, bool shiftDown, bool ctrlDown)
+        {
+            if (this.selection.IsEmpty)
+            {
+                this.selectionStart = new Point(this.caret.Line, this.caret.Column);
+            }
+            else if ((this.caret.Line == this.selection.StartLine) && 
+                (this.caret.Column == this.selection.StartColumn))
+            {
+                this.selectionStart = new Point(this.selection.EndLine, this.selection.EndColumn);
+            }
+            else
+            {
+                this.selectionStart = new Point(this.selection.StartLine, this.selection.StartColumn);
+            }
+
+            switch (key)
+            {
+                case Keys.Left:
+                    if (this.caret.Column > 0)
+                    {
+                        this.caret.Column--;
+                    }
+                    else if (this.caret.Line > 0)
+                    {
+                        this.caret.Line--;
+                        this.caret.Column = this.lines[this.caret.Line].Length;
+                    }
+                    break;
+                case Keys.Right:
+                    if (this.caret.Line == this.lines.Length)
+                    {
+                        break;
+                    }
+                    if (this.caret.Column < this.lines[this.caret.Line].Length)
+                    {
+                        this.caret.Column++;
+                    }
+                    else
+                    {
+                        this.caret.Line++;
+                        this.caret.Column = 0;
+                    }
+                    break;
+                case Keys.Up:
+                    this.caret.Line = Math.Max(0, this.caret.Line - 1);
+                    break;
+                case Keys.Down:
+                    this.caret.Line = Math.Min(this.lines.Length, this.caret.Line + 1);
+                    break;
+                case Keys.Home:
+                    this.caret.Line = ctrlDown ? 0 : this.caret.Line;
+                    this.caret.Column = 0;
+                    break;
+                case Keys.End:
+                    this.caret.Line = ctrlDown ? Math.Max(0, this.lines.Length - 1) : this.caret.Line;
+                    this.caret.Column = int.MaxValue;
+                    break;
+                case Keys.PageUp:
+                    this.ProcessPageUp(shiftDown);
+                    break;
+                case Keys.PageDown:
+                    this.ProcessPageDown(shiftDown);
+                    break;
+            }
+            // Up, Down and End keep the column where the new line allows.
+            this.caret.Column = (this.caret.Line < this.lines.Length) ? 
+                Math.Min(this.caret.Column, this.lines[this.caret.Line].Length) : 0;
+
+            if ((key != Keys.PageUp) && (key != Keys.PageDown))
+            {
+                if (shiftDown)
+                {
+                    this.CreateSelection(this.selectionStart, new Point(this.caret.Line, this.caret.Column));
+                }
+                else
+                {
+                    this.selection.Clear(this.caret.Line, this.caret.Column);
+                }
+            }
+            if (!this.IsCaretVisible())
+            {
+                this.ScrollToCaret();
+            }
+            this.Invalidate();
+            if (this.onPositionChanged != null)
+            {
+                this.onPositionChanged(this, new EventArgs());
+            }
+        }
+
+        /// <summary>
         /// Page Down moves the caret a page down to column 0, at most to the position after the
         /// last line, and scrolls so the caret is the last visible line.
         /// </summary>
@@ -2260,6 +2445,7 @@ namespace Minomex.Editor
             set
             {
                 this.defaultFont = value;
+                this.characterWidth = this.CalculateCharacterWidth();
                 this.AnalyzeFonts();
                 this.CalculateLineHeight();
                 this.numberOfVisibleLines = this.Height / this.lineHeight + 1;
