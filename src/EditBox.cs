@@ -1705,9 +1705,8 @@ namespace Minomex.Editor
                 this.caret.Line = this.selection.StartLine;
                 this.caret.Column = this.selection.StartColumn;
             }
-            this.ParseVisible();
+            this.OnTextModified();
             this.Invalidate();
-            this.OnTextChanged(new EventArgs());
         }
         
         /// <summary>
