@@ -2119,6 +2119,11 @@ namespace Minomex.Editor
                 {
                     lines.Add(line);
                 }
+                // A line break at the end of the text starts one more, empty, line.
+                if (text.EndsWith("\n") || text.EndsWith("\r"))
+                {
+                    lines.Add(string.Empty);
+                }
                 Rectangle lineRectangle = this.ClientRectangle;
 
                 if (this.caret.Line == this.lines.Length)
@@ -2154,12 +2159,9 @@ namespace Minomex.Editor
                     {
                         this.fileAgent.InsertLine(this.caret.Line + i, (string)lines[i]);
                     }
-                    // The remaining text is inserted as its own line, after the pasted lines, only
-                    // when it is not empty.
-                    if (remaining != string.Empty)
-                    {
-                        this.fileAgent.InsertLine(this.caret.Line + lines.Count, remaining);
-                    }
+                    // The rest of the line after the caret follows the last pasted line.
+                    this.fileAgent.SetLine(this.caret.Line + lines.Count - 1, 
+                        (string)lines[lines.Count - 1] + remaining);
                     this.LoadLines();
                     // For a three-line paste the caret moves two lines down and stands after the
                     // last pasted line.
