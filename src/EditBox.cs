@@ -1376,7 +1376,7 @@ namespace Minomex.Editor
                                         segmentLine.Add(segment);                                        
                                         left += width;
                                         noWord.Remove(0, noWord.Length);
-                                        j += text1.Length;
+                                        j = closePosition + descriptor.CloseToken.Length;
                                         noWordStart = j;
                                         // words is rebuilt from the text after the block because
                                         // the block may have covered several separators that the
@@ -1496,10 +1496,10 @@ namespace Minomex.Editor
                             break;
                         }
                         
-                        // A last segment whose text is exactly the close token ends the block, so
+                        // A last segment whose text ends with the close token ends the block, so
                         // nothing carries into the window; any other text means the block is still
                         // open at the first visible line.
-                        if (segment.Text == segment.HighlightDescriptor.CloseToken)
+                        if (segment.Text.EndsWith(segment.HighlightDescriptor.CloseToken))
                         {
                             return null;
                         }
@@ -2312,6 +2312,7 @@ namespace Minomex.Editor
                 }
                 this.tabString = builder.ToString();
                 this.tabStringSigned = builder2.ToString();
+                this.ParseAll();
                 this.Invalidate();
             }
         }
@@ -2437,8 +2438,8 @@ namespace Minomex.Editor
         }
 
         /// <summary>
-        /// Changing the font redoes the same measurements as the descriptors do, but parses only
-        /// the visible lines.
+        /// Changing the font redoes the same measurements and the same parse as the descriptors
+        /// do.
         /// </summary>
         public override Font Font
         {
@@ -2450,7 +2451,7 @@ namespace Minomex.Editor
                 this.AnalyzeFonts();
                 this.CalculateLineHeight();
                 this.numberOfVisibleLines = this.Height / this.lineHeight + 1;
-                this.ParseVisible();
+                this.ParseAll();
                 this.Invalidate();         
                 if (this.onLineSizeChanged != null)
                 {

@@ -683,8 +683,8 @@ namespace Minomex.Editor
 
 				// parse xml
 				editBox.Separators = HighlightStyles.ReadSeparators(document);
-				editBox.HighlightDescriptors = HighlightStyles.ReadDescriptors (document);
 				editBox.CaseSensitive = HighlightStyles.ReadCaseSensitive(document);
+				editBox.HighlightDescriptors = HighlightStyles.ReadDescriptors (document);
 			}
 			catch (Exception exc)
 			{
