@@ -900,9 +900,9 @@ namespace Minomex.Editor
         {
             for (int i = this.startLine; i < Math.Min(this.startLine + this.numberOfVisibleLines, this.lines.Length); i++)
             {
-                ArrayList segmentLine = this.segments[i];
-                // The loop stops at the first line with no segments, since the background parse
-                // has not reached it yet.
+                ArrayList segmentLine = (i < this.segments.Length) ? this.segments[i] : null;
+                // The loop stops at the first line with no segments, since no parse has reached it
+                // yet (an edit can paint before its parse, for example when it hides the list).
                 if (segmentLine == null)
                 {
                     return;
@@ -3058,6 +3058,7 @@ namespace Minomex.Editor
 				
         public void ShowAutoComplete()
         {
+            this.autoCompleteList.Filter = this.FindLastToken();
             this.SetAutoCompleteLocation(true);
             this.autoCompleteShown = true;
             if (this.autoCompleteList.Items.Count > 0)
