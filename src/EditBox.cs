@@ -2054,6 +2054,7 @@ namespace Minomex.Editor
             this.fileAgent = new FileAgent(path);
 
             this.LoadLines();            
+            this.SetCaretLocation(0, 0);
             this.OnTextModified();
         }
 
@@ -2625,7 +2626,9 @@ namespace Minomex.Editor
                 return 0;
             }
 
-            string text = this.Text;
+            // The lines are joined without the line end that Text adds after the last one, which
+            // the Text setter would turn into an extra empty line.
+            string text = string.Join("\n", this.lines);
             int numberOfMatches = this.Count(text, oldText);
             if (numberOfMatches > 0)
             {  

@@ -714,10 +714,10 @@ namespace Minomex.Editor
 			
 			string line = editBox.Lines[editBox.CaretLine];
 			string ret = "";
-			// n is the caret column, or the last index when the caret is past the line end.
+			// n is the caret column, or the line length when the caret is past the line end.
 			// Example: "int foo" with caret at 7 collects "oof ", which reverses and trims to
 			// "foo". A caret at column 0 or 1 returns "".
-			int n = (line.Length > editBox.CaretColumn) ? editBox.CaretColumn : line.Length - 1;
+			int n = (line.Length > editBox.CaretColumn) ? editBox.CaretColumn : line.Length;
 			if (n > 1)
 			{
 				string s = "";
