@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Windows.Forms;
 using Xunit;
 
@@ -16,6 +17,25 @@ namespace Minomex.Editor.Tests
 				Assert.Equal("first\nsecXond\n", host.Editor.Text);
 				Assert.Equal(2, host.Editor.Line);
 				Assert.Equal(5, host.Editor.Column);
+			}
+		}
+
+		[Fact]
+		public void DemoNoteIsPaintedAtRunTime()
+		{
+			using (EditorHost host = new EditorHost(""))
+			{
+				Bitmap bitmap = new Bitmap(host.Box.Width, host.Box.Height);
+				host.Box.DrawToBitmap(bitmap, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
+				int marks = 0;
+				for (int x = bitmap.Width - 100; x < bitmap.Width; x++)
+				{
+					for (int y = 0; y < 30; y++)
+					{
+						marks += (bitmap.GetPixel(x, y).ToArgb() == host.Editor.BackColor.ToArgb()) ? 0 : 1;
+					}
+				}
+				Assert.NotEqual(0, marks);
 			}
 		}
 	}
