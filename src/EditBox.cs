@@ -1897,7 +1897,8 @@ namespace Minomex.Editor
                     this.ProcessPageDown(shiftDown);
                     break;
             }
-            // Up, Down and End keep the column where the new line allows.
+            // The column stays inside the caret's line: Up and Down keep it where the line allows,
+            // End takes the line's end.
             this.caret.Column = (this.caret.Line < this.lines.Length) ? 
                 Math.Min(this.caret.Column, this.lines[this.caret.Line].Length) : 0;
 

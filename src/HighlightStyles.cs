@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.Drawing;
 using System.Xml;
 
@@ -7,15 +6,8 @@ namespace Minomex.Editor
 {
 	/// <summary>
 	/// Gives the separators, descriptors and case sensitivity of a built-in style, or reads them
-	/// from a highlight definition:
-	/// <code>
-	/// &lt;highlightDefinition caseSensitive="true" separators=" &amp;#9;.,;()"&gt;
-	///   &lt;descriptor token="int" color="Blue" font="Courier New, 10pt, style=Bold"
-	///     type="Word" recognition="WholeWord" useForAutoComplete="true" caseSensitive="true"/&gt;
-	///   &lt;descriptor token="/*" closeToken="*/" escapeToken="" color="#008000"
-	///     type="ToCloseToken" recognition="StartsWith"/&gt;
-	/// &lt;/highlightDefinition&gt;
-	/// </code>
+	/// from a highlight definition (its format is in README.md): a highlightDefinition element
+	/// with caseSensitive and separators attributes, holding one descriptor element a token.
 	/// </summary>
 	internal sealed class HighlightStyles
 	{
@@ -76,10 +68,13 @@ namespace Minomex.Editor
 				}
 				Font font = element.HasAttribute("font") ? 
 					(Font)fontConverter.ConvertFromInvariantString(element.GetAttribute("font")) : DefaultFont;
+				DescriptorType type = (DescriptorType)Enum.Parse(typeof(DescriptorType), 
+					element.GetAttribute("type"));
+				DescriptorRecognition recognition = (DescriptorRecognition)Enum.Parse(
+					typeof(DescriptorRecognition), element.GetAttribute("recognition"));
 				HighlightDescriptor descriptor = new HighlightDescriptor(token, 
-					element.GetAttribute("closeToken"), element.GetAttribute("escapeToken"), ColorTranslator.FromHtml(color), font, 
-					(DescriptorType)Enum.Parse(typeof(DescriptorType), element.GetAttribute("type")), 
-					(DescriptorRecognition)Enum.Parse(typeof(DescriptorRecognition), element.GetAttribute("recognition")), 
+					element.GetAttribute("closeToken"), element.GetAttribute("escapeToken"), 
+					ColorTranslator.FromHtml(color), font, type, recognition, 
 					element.HasAttribute("useForAutoComplete") && ReadBoolean(element, "useForAutoComplete"));
 				descriptor.CaseSensitive = !element.HasAttribute("caseSensitive") || ReadBoolean(element, "caseSensitive");
 				descriptors.Add(descriptor);
