@@ -1209,6 +1209,11 @@ namespace Minomex.Editor
                         {
                             word = words[k];
                             k++;
+                            // A word between separators ends the run of separator characters.
+                            if (word.Length != 0)
+                            {
+                                possibleKeyword = string.Empty;
+                            }
                         }
                         // An empty word comes from two separators in a row or from a separator at
                         // the start of the line; nothing is added for it.

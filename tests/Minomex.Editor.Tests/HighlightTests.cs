@@ -59,6 +59,15 @@ namespace Minomex.Editor.Tests
 		}
 
 		[Fact]
+		public void SeparatorTokenNeedsItsCharactersSideBySide()
+		{
+			using (EditorHost host = Highlighted("a/b/c // d", true))
+			{
+				Assert.Equal("[a/b/c :][// d:Green]", Segments(host, 0));
+			}
+		}
+
+		[Fact]
 		public void BlockRunsOverSeveralLines()
 		{
 			using (EditorHost host = Highlighted("a /* b\nc\nd */ int", true))
