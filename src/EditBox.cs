@@ -1076,6 +1076,20 @@ namespace Minomex.Editor
         }
 
         /// <summary>
+        /// Stops a running background parse and waits for it, so that it cannot overwrite a parse
+        /// made with newer settings.
+        /// </summary>
+        private void StopParsing()
+        {
+            this.stopParsing = true;
+            if (this.parsingThread != null)
+            {
+                this.parsingThread.Join();
+            }
+            this.stopParsing = false;
+        }
+
+        /// <summary>
         /// With reduced true only the visible window is parsed on the calling thread, and the
         /// return value says whether a block token ran past a line end; with reduced false every
         /// line is parsed and the result marks the pass as completed.
@@ -2319,6 +2333,7 @@ namespace Minomex.Editor
                 }
                 this.tabString = builder.ToString();
                 this.tabStringSigned = builder2.ToString();
+                this.StopParsing();
                 this.ParseAll();
                 this.Invalidate();
             }
@@ -2431,6 +2446,7 @@ namespace Minomex.Editor
                 {
                     this.onLineSizeChanged(this, EventArgs.Empty);
                 }
+                this.StopParsing();
                 this.ParseAll();
             }
         }
@@ -2458,6 +2474,7 @@ namespace Minomex.Editor
                 this.AnalyzeFonts();
                 this.CalculateLineHeight();
                 this.numberOfVisibleLines = this.Height / this.lineHeight + 1;
+                this.StopParsing();
                 this.ParseAll();
                 this.Invalidate();         
                 if (this.onLineSizeChanged != null)
