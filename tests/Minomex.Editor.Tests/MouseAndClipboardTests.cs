@@ -58,7 +58,6 @@ namespace Minomex.Editor.Tests
 			using (EditorHost host = new EditorHost("0\n1\n2\n3\n4\n5\n6\n7\n8\n9\n10\n11\n12\n13\n14\n15\n16\n17\n18\n19\n20\n21\n22\n23\n24"))
 			{
 				VScrollBar bar = (VScrollBar)host.Editor.Controls[0].Controls[1];
-				host.Mouse(0x020A, MouseButtons.None, 10, 10);
 				Message message = Message.Create(host.Box.Handle, 0x020A, (IntPtr)(-120 << 16), (IntPtr)(10 | (10 << 16)));
 				host.Box.WindowTarget.OnMessage(ref message);
 				Assert.Equal(SystemInformation.MouseWheelScrollLines, bar.Value);
