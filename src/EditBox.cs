@@ -395,12 +395,7 @@ namespace Minomex.Editor
 
             // A running full parse is stopped and joined before the text or offsets change, so two
             // passes never write this.segments at the same time.
-            this.stopParsing = true;
-			
-            if (this.parsingThread != null)
-            {
-                this.parsingThread.Join();
-            }
+            this.StopParsing();
 
             // The gutter grows with the number of digits in the line count, but is never less than
             // 30 pixels; without line numbers a 4-pixel margin is kept.
@@ -414,7 +409,6 @@ namespace Minomex.Editor
             // the full parse then runs in the background.
             this.ParseVisible();
             
-            this.stopParsing = false;
             this.parsingCompleted = false;
 
             this.parsingThread = new Thread(this.parsingThreadStart);
