@@ -3158,12 +3158,18 @@ namespace Minomex.Editor
 
         /// <summary>
         /// Replaces the word before the caret with the chosen item and moves the caret past it.
+        /// With nothing chosen (an empty list) it only closes the list.
         /// </summary>
         internal void AcceptAutoCompleteItem()
         {
+            AutoCompleteItem item = (AutoCompleteItem) autoCompleteList.SelectedItem;            
+            if (item == null)
+            {
+                this.HideAutoCompleteForm();
+                return;
+            }
             this.suspendPainting = true;            
             string token = this.FindLastToken();
-            AutoCompleteItem item = (AutoCompleteItem) autoCompleteList.SelectedItem;            
             if (this.caret.Line < this.lines.Length)
             {
                 StringBuilder builder = new StringBuilder();

@@ -83,6 +83,20 @@ namespace Minomex.Editor.Tests
 		}
 
 		[Fact]
+		public void EnterOnAnEmptyListOnlyClosesIt()
+		{
+			using (EditorHost host = Completing("zz"))
+			{
+				ListBox list = (ListBox)host.Field("autoCompleteList");
+				host.Key(Keys.End);
+				host.Editor.ShowAutoComplete();
+				host.Key(Keys.Return);
+				Assert.False(list.Visible);
+				Assert.Equal("zz\n", host.Editor.Text);
+			}
+		}
+
+		[Fact]
 		public void ItemsWithImagesSortAndTabAccepts()
 		{
 			using (EditorHost host = new EditorHost("x "))
