@@ -137,6 +137,7 @@ namespace Minomex.Editor
 					StringFormat sf = new StringFormat();
 					sf.LineAlignment = StringAlignment.Center;
 					e.Graphics.DrawString(item.Label, e.Font, SystemBrushes.HighlightText, e.Bounds, sf);						
+					sf.Dispose();
 				}
 				else
 				{
@@ -144,6 +145,7 @@ namespace Minomex.Editor
 					StringFormat sf = new StringFormat();
 					sf.LineAlignment = StringAlignment.Center;
 					e.Graphics.DrawString(item.Label, e.Font, Brushes.Black, e.Bounds, sf);						
+					sf.Dispose();
 				}
 				return;
 			}
@@ -172,6 +174,7 @@ namespace Minomex.Editor
 				StringFormat sf = new StringFormat();
 				sf.LineAlignment = StringAlignment.Center;
 				e.Graphics.DrawString(item.Label, e.Font, SystemBrushes.HighlightText, labelBounds, sf);						
+				sf.Dispose();
 			}
 			else
 			{
@@ -187,6 +190,7 @@ namespace Minomex.Editor
 				StringFormat sf = new StringFormat();
 				sf.LineAlignment = StringAlignment.Center;
 				e.Graphics.DrawString(item.Label, e.Font, Brushes.Black, labelBounds, sf);						
+				sf.Dispose();
 			}
 		}
 

@@ -29,6 +29,7 @@ namespace Minomex.Editor
         private string                  tabString;
         private string                  tabStringSigned;
         private StringFormat            textPaintingFormat;
+        private StringFormat            measuringFormat;
         private ArrayList[]             segments;
         private bool                    readOnly;
         private bool                    showSpacesAndTabs;
@@ -136,6 +137,7 @@ namespace Minomex.Editor
 
             this.textPaintingFormat = new StringFormat(StringFormat.GenericTypographic);
             this.textPaintingFormat.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces;
+            this.measuringFormat = new StringFormat(this.textPaintingFormat);
             this.formatRectangle = new RectangleF(0, 0, 1000000, 1000);
             this.controlGraphics = this.CreateGraphics();
             this.characterWidth = this.CalculateCharacterWidth();
@@ -342,7 +344,9 @@ namespace Minomex.Editor
             g.FillRectangle(this.backgroundBrush, e.ClipRectangle);
             if (this.showLineNumbers)
             {
-                g.DrawLine(new Pen(this.lineNumbersColor), this.leftOffset - 2, 0, this.leftOffset - 2, this.Height);
+                Pen lineNumbersPen = new Pen(this.lineNumbersColor);
+                g.DrawLine(lineNumbersPen, this.leftOffset - 2, 0, this.leftOffset - 2, this.Height);
+                lineNumbersPen.Dispose();
                 // Line numbers are drawn one-based; the label bottom is aligned with the line
                 // bottom so numbers line up with text of the tallest font.
                 for (int i = this.startLine; i <= Math.Min(this.startLine + this.numberOfVisibleLines, this.lines.Length); i++)
@@ -919,6 +923,10 @@ namespace Minomex.Editor
                         segment.Left - this.horizontalOffset,
                         (((segment.Line - this.startLine + 1) * this.lineHeight) - fontHeight), 
                         this.textPaintingFormat);
+                    if (fontBrush != this.fontBrush)
+                    {
+                        fontBrush.Dispose();
+                    }
                     
                     // startPosition is the column at which this segment begins, built up from the
                     // text lengths of the segments before it.
@@ -1313,10 +1321,10 @@ namespace Minomex.Editor
                                     case DescriptorType.ToCloseToken:
                                         int currentStartLine = i;
                                         // The reduced pass only follows an open block to the
-                                        // bottom of the window; the full pass follows it to the
-                                        // last line.
+                                        // last line it parses, the one just below the window;
+                                        // the full pass follows it to the last line.
                                         int endLine = reduced ? Math.Min(this.lines.Length, 
-                                            this.startLine + this.numberOfVisibleLines) : 
+                                            this.startLine + this.numberOfVisibleLines + 1) : 
                                             this.lines.Length;
                                         while ((EscapedIndexOf(line, descriptor.CloseToken, 
                                             descriptor.EscapeToken,
@@ -1496,7 +1504,12 @@ namespace Minomex.Editor
                 // skipped and only the nearest non-empty line is inspected.
                 for (int i = this.startLine - 1, j = 0; (i >= 0) && (j == 0); i--)
                 {
-                    ArrayList segmentLine = this.segments[i];
+                    ArrayList segmentLine = (i < this.segments.Length) ? this.segments[i] : null;
+                    // A line that no parse has reached yet tells of no open block.
+                    if (segmentLine == null)
+                    {
+                        break;
+                    }
                     j = segmentLine.Count;
 
                     if (j > 0)
@@ -2110,7 +2123,8 @@ namespace Minomex.Editor
             if (data.GetDataPresent(DataFormats.Text))
             {
                 this.PrepareUndo();
-                if (!this.selection.IsEmpty)
+                bool selectionDeleted = !this.selection.IsEmpty;
+                if (selectionDeleted)
                 {
                     this.DeleteSelection();
                     this.caret.Line = this.selection.StartLine;
@@ -2119,9 +2133,14 @@ namespace Minomex.Editor
 
                 string text = (string)data.GetData(DataFormats.Text);
                 // An empty clipboard text returns after any selection was already deleted, leaving
-                // that deletion in place.
+                // that deletion in place and reporting it.
                 if (text.Length == 0)
                 {
+                    if (selectionDeleted)
+                    {
+                        this.OnTextModified();
+                        this.Invalidate();
+                    }
                     return;
                 }
 
@@ -2432,6 +2451,8 @@ namespace Minomex.Editor
             get{return this.highlightDescriptors;}
             set
             {
+                // The background parse is stopped first, as it measures on controlGraphics too.
+                this.StopParsing();
                 this.highlightDescriptors = value;
                 this.AnalyzeFonts();
                 this.CalculateLineHeight();
@@ -2440,7 +2461,6 @@ namespace Minomex.Editor
                 {
                     this.onLineSizeChanged(this, EventArgs.Empty);
                 }
-                this.StopParsing();
                 this.ParseAll();
             }
         }
@@ -2463,12 +2483,12 @@ namespace Minomex.Editor
             get{return this.defaultFont;}
             set
             {
+                this.StopParsing();
                 this.defaultFont = value;
                 this.characterWidth = this.CalculateCharacterWidth();
                 this.AnalyzeFonts();
                 this.CalculateLineHeight();
                 this.numberOfVisibleLines = this.Height / this.lineHeight + 1;
-                this.StopParsing();
                 this.ParseAll();
                 this.Invalidate();         
                 if (this.onLineSizeChanged != null)
@@ -2656,14 +2676,14 @@ namespace Minomex.Editor
         }        
 
         /// <summary>
-        /// Counts matches moving one character at a time, so overlapping matches count: "aa" in
-        /// "aaa" gives 2.
+        /// Counts matches moving past each one, as String.Replace replaces them, so overlapping
+        /// matches do not count: "aa" in "aaa" gives 1.
         /// </summary>
         private int Count(string content, string text)
         {
             int counter = 0;
             for (int index = 0; (index = content.IndexOf(text, index)) > -1; 
-                index = Math.Min(content.Length, index + 1))
+                index = Math.Min(content.Length, index + text.Length))
             {
                 counter++;
             }
@@ -2719,6 +2739,7 @@ namespace Minomex.Editor
                 lineWidth = g.MeasureString(this.lines[this.caret.Line].Substring(0, 
                     this.caret.Column), this.defaultFont).Width;
             }
+            g.Dispose();
             if ((lineWidth <= this.horizontalOffset) || (lineWidth >= this.horizontalOffset + this.Width))
             {
                 if (lineWidth >= maximumLineLength - this.Width)
@@ -2765,6 +2786,7 @@ namespace Minomex.Editor
             {
                 maximumWidth = Math.Max(maximumWidth, this.GetPhysicalPosition(i, this.lines[i].Length));
             }
+            g.Dispose();
             return (int)maximumWidth + 10;
         }
 
@@ -2830,6 +2852,7 @@ namespace Minomex.Editor
             {
                 visibleHorizontal = false;
             }
+            g.Dispose();
             return visibleVertical && visibleHorizontal;
         }
 
@@ -2865,6 +2888,7 @@ namespace Minomex.Editor
             line = this.startLine + y / lineHeight;
             line = Math.Max(0, Math.Min(line, this.lines.Length));            
             Graphics g = this.CreateGraphics();
+            g.Dispose();
             if (line == this.lines.Length)
             {
                 column = 0;
@@ -2981,19 +3005,21 @@ namespace Minomex.Editor
                 float width = 0;
                 string tabbedText = ReplaceTabs(text);
                 int tabbedLength = tabbedText.Length;
-                // controlGraphics and textPaintingFormat are shared with the background parse
-                // thread, so measuring is serialised on controlGraphics.
+                // controlGraphics and measuringFormat are shared with the background parse
+                // thread, so measuring is serialised on controlGraphics; painting keeps its own
+                // textPaintingFormat.
                 lock (this.controlGraphics)
                 {
                     CharacterRange[] ranges = new CharacterRange[]{new CharacterRange(0, tabbedLength)};
-                    textPaintingFormat.SetMeasurableCharacterRanges(ranges);									
+                    measuringFormat.SetMeasurableCharacterRanges(ranges);									
                     Region [] stringRegions = new Region[1];
                     stringRegions = this.controlGraphics.MeasureCharacterRanges(tabbedText, font, 
-                        formatRectangle, textPaintingFormat);
+                        formatRectangle, measuringFormat);
 									 
                     // The right edge of the measured range's bounds is used as the width, so any
                     // leading offset of the format is included.
                     width = stringRegions[0].GetBounds(this.controlGraphics).Right;
+                    stringRegions[0].Dispose();
                 }
                 return width;
             }

@@ -582,9 +582,15 @@ namespace Minomex.Editor
 		{
 			// append is false, so an existing file is overwritten.
 			StreamWriter sw = new StreamWriter(path, false, enc);
-			// Line breaks are written as CRLF: "a\nb" is saved as "a\r\nb".
-			sw.Write(editBox.Text.Replace("\n","\r\n"));
-			sw.Close();
+			try
+			{
+				// Line breaks are written as CRLF: "a\nb" is saved as "a\r\nb".
+				sw.Write(editBox.Text.Replace("\n","\r\n"));
+			}
+			finally
+			{
+				sw.Close();
+			}
 			// Like the text-change handler, the event fires only on an actual state change.
 			if (modified)
 			{
@@ -672,13 +678,12 @@ namespace Minomex.Editor
 		
 		public void SetHighlightStyle(System.Xml.XmlDocument document)
 		{
-			// The first node must be the highlightDefinition element, so a leading XML declaration
-			// or comment fails this check. A failure in any step resets all three settings to
-			// NONE.
+			// The root element must be highlightDefinition; an XML declaration or comment may come
+			// before it. A failure in any step resets all three settings to NONE.
 			try
 			{
 				// ensure its a valid xml structure
-				if (document.FirstChild.Name != 	"highlightDefinition")
+				if (document.DocumentElement.Name != 	"highlightDefinition")
 					throw new Exception("Syntax document is not in a correct format.");
 
 				// parse xml
@@ -712,6 +717,10 @@ namespace Minomex.Editor
 		{
 			// Find token starting from caret position..
 			
+			if (editBox.CaretLine == editBox.Lines.Length)
+			{
+				return string.Empty;
+			}
 			string line = editBox.Lines[editBox.CaretLine];
 			string ret = "";
 			// n is the caret column, or the line length when the caret is past the line end.

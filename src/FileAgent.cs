@@ -47,8 +47,8 @@ namespace Minomex.Editor
 		private void ResolveEncoding(string filePath)
 		{
 			// FileMode.Open throws for a missing file before lines are cleared, so a failed load
-			// keeps the old content.
-			FileStream fs = new FileStream(filePath, FileMode.Open);
+			// keeps the old content. Reading only, a read-only or shared file opens too.
+			FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read);
 			byte[] byteOrderMark = new byte[3];
 			int bytesRead = fs.Read (byteOrderMark, 0, 3);
 			fs.Close();

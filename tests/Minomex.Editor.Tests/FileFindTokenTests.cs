@@ -68,7 +68,11 @@ namespace Minomex.Editor.Tests
 					Assert.Equal(Encoding.BigEndianUnicode, host.Editor.Encoding);
 					Assert.Equal("ab\n", host.Editor.Text);
 					File.WriteAllText(path, "ab", new UTF8Encoding(false));
-					host.Editor.LoadFile(path);
+					// A file that another reader holds open, letting others only read it, still loads.
+					using (FileStream reader = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+					{
+						host.Editor.LoadFile(path);
+					}
 					Assert.Equal(Encoding.ASCII, host.Editor.Encoding);
 				}
 			}
@@ -122,6 +126,8 @@ namespace Minomex.Editor.Tests
 				Assert.Equal("obj.", host.Editor.FindLastWord());
 				Assert.Equal("", host.Editor.FindLastToken(0));
 				Assert.Equal("obj", host.Editor.FindLastToken(1));
+				host.Editor.SetCaretLocation(1, 0);
+				Assert.Equal("", host.Editor.FindLastWord());
 			}
 		}
 	}

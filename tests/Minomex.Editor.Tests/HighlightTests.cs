@@ -116,6 +116,19 @@ namespace Minomex.Editor.Tests
 		}
 
 		[Fact]
+		public void BlockOpeningJustBelowTheViewIsParsed()
+		{
+			using (EditorHost host = Highlighted("", true))
+			{
+				int below = (int)host.Field("numberOfVisibleLines");
+				host.Editor.Text = new string('\n', below) + "/* a\nb */";
+				MethodInfo parse = host.Box.GetType().GetMethod("Parse", BindingFlags.NonPublic | BindingFlags.Instance);
+				Assert.True((bool)parse.Invoke(host.Box, new object[] { true }));
+				Assert.Equal("[/* a:Gray]", Segments(host, below));
+			}
+		}
+
+		[Fact]
 		public void SampleDefinitionColoursTheExample()
 		{
 			using (EditorHost host = new EditorHost(""))
@@ -127,7 +140,7 @@ namespace Minomex.Editor.Tests
 		}
 
 		[Fact]
-		public void BadDefinitionFallsBackToPlainText()
+		public void OnlyABadDefinitionFallsBackToPlainText()
 		{
 			using (EditorHost host = Highlighted("int x", true))
 			{
@@ -151,10 +164,14 @@ namespace Minomex.Editor.Tests
 				XmlDocument document = new XmlDocument();
 				document.LoadXml("<highlightDefinition caseSensitive=\"true\" separators=\" \"><descriptor token=\"x\" color=\"Blue\" type=\"Line\" recognition=\"WholeWord\"/></highlightDefinition>");
 				host.Editor.SetHighlightStyle(document);
-				closer.Stop();
-				Assert.Equal(2, shown);
 				Assert.Equal("[int x:]", Segments(host, 0));
 				Assert.Contains('.', host.Editor.Separators);
+				// A declaration or a comment before the definition is no fault.
+				document.LoadXml("<?xml version=\"1.0\"?><!-- c -->" + string.Format(Definition, "true"));
+				host.Editor.SetHighlightStyle(document);
+				closer.Stop();
+				Assert.Equal(2, shown);
+				Assert.Equal("[int:Blue][ x:]", Segments(host, 0));
 			}
 		}
 	}
