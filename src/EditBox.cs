@@ -153,7 +153,7 @@ namespace Minomex.Editor
 
             this.autoCompleteList = new AutoCompleteList();
             this.autoCompleteList.Visible = false;
-            this.autoCompleteList.KeyPress += new KeyPressEventHandler(this.autoCompleteForm_KeyPress);
+            this.autoCompleteList.KeyPress += new KeyPressEventHandler(this.autoCompleteList_KeyPress);
             this.Controls.Add(this.autoCompleteList);
         }
 
@@ -255,36 +255,36 @@ namespace Minomex.Editor
         /// </summary>
         private bool IsMonospaced(Font font)
         {
-            SizeF sizeTest1 = this.controlGraphics.MeasureString("mmmmm", this.defaultFont, 1000000, 
+            SizeF wideSize = this.controlGraphics.MeasureString("mmmmm", this.defaultFont, 1000000, 
                 this.textPaintingFormat);
-            SizeF sizeTest2 = this.controlGraphics.MeasureString("iiiii", this.defaultFont, 1000000, 
+            SizeF narrowSize = this.controlGraphics.MeasureString("iiiii", this.defaultFont, 1000000, 
                 this.textPaintingFormat);
 
-            return (sizeTest2.Width == sizeTest1.Width);
+            return (narrowSize.Width == wideSize.Width);
         }
 
         private void CreateContextMenu()
         {
-            MenuItem menuItem1 = new MenuItem("Cut", new EventHandler(this.cutMenuItem_Click), 
+            MenuItem cutMenuItem = new MenuItem("Cut", new EventHandler(this.cutMenuItem_Click), 
                 Shortcut.CtrlX);
-            menuItem1.DrawItem += new DrawItemEventHandler(this.MenuItem_DrawItem);
-            menuItem1.MeasureItem += new MeasureItemEventHandler(this.MenuItem_MeasureItem);
-            menuItem1.OwnerDraw = true;
-            MenuItem menuItem2 = new MenuItem("Copy", new EventHandler(this.copyMenuItem_Click), 
+            cutMenuItem.DrawItem += new DrawItemEventHandler(this.MenuItem_DrawItem);
+            cutMenuItem.MeasureItem += new MeasureItemEventHandler(this.MenuItem_MeasureItem);
+            cutMenuItem.OwnerDraw = true;
+            MenuItem copyMenuItem = new MenuItem("Copy", new EventHandler(this.copyMenuItem_Click), 
                 Shortcut.CtrlC);
-            menuItem2.DrawItem += new DrawItemEventHandler(this.MenuItem_DrawItem);
-            menuItem2.MeasureItem += new MeasureItemEventHandler(this.MenuItem_MeasureItem);
-            menuItem2.OwnerDraw = true;
-            MenuItem menuItem3 = new MenuItem("Paste", new EventHandler(this.pasteMenuItem_Click), 
+            copyMenuItem.DrawItem += new DrawItemEventHandler(this.MenuItem_DrawItem);
+            copyMenuItem.MeasureItem += new MeasureItemEventHandler(this.MenuItem_MeasureItem);
+            copyMenuItem.OwnerDraw = true;
+            MenuItem pasteMenuItem = new MenuItem("Paste", new EventHandler(this.pasteMenuItem_Click), 
                 Shortcut.CtrlV);
-            menuItem3.DrawItem += new DrawItemEventHandler(this.MenuItem_DrawItem);
-            menuItem3.MeasureItem += new MeasureItemEventHandler(this.MenuItem_MeasureItem);
-            menuItem3.OwnerDraw = true;
+            pasteMenuItem.DrawItem += new DrawItemEventHandler(this.MenuItem_DrawItem);
+            pasteMenuItem.MeasureItem += new MeasureItemEventHandler(this.MenuItem_MeasureItem);
+            pasteMenuItem.OwnerDraw = true;
 
             this.contextMenu = new ContextMenu();
-            this.contextMenu.MenuItems.Add(menuItem1);
-            this.contextMenu.MenuItems.Add(menuItem2);
-            this.contextMenu.MenuItems.Add(menuItem3);
+            this.contextMenu.MenuItems.Add(cutMenuItem);
+            this.contextMenu.MenuItems.Add(copyMenuItem);
+            this.contextMenu.MenuItems.Add(pasteMenuItem);
         }
 
         protected override void Dispose(bool disposing)
@@ -389,7 +389,7 @@ namespace Minomex.Editor
 
                 if (this.autoCompleteList.Items.Count == 0)
                 {
-                    this.HideAutoCompleteForm();
+                    this.HideAutoCompleteList();
                 }
                 else
                 {
@@ -647,7 +647,7 @@ namespace Minomex.Editor
                     this.OnKeyDown(new KeyEventArgs(keyData));
                     if (this.autoCompleteShown)
                     {
-                        this.HideAutoCompleteForm();
+                        this.HideAutoCompleteList();
                     }
                     return true;
                 case Keys.Tab:
@@ -701,7 +701,7 @@ namespace Minomex.Editor
                     // typed no longer lies at the caret.
                     if (this.autoCompleteShown)
                     {
-                        this.HideAutoCompleteForm();
+                        this.HideAutoCompleteList();
                     }
                     this.ProcessCaretPosition(key, shiftDown, ctrlDown);
                     return true;
@@ -937,21 +937,21 @@ namespace Minomex.Editor
                         // segments are logged and the segment is drawn unselected.
                         try
                         {
-                            string selectionText1 = segment.Text.Substring(0, selectionSize.Width);
-                            string selectionText2 = segment.Text.Substring(selectionSize.Width, selectionSize.Height);
+                            string textBeforeSelection = segment.Text.Substring(0, selectionSize.Width);
+                            string selectedText = segment.Text.Substring(selectionSize.Width, selectionSize.Height);
                             string selectionText3 = 
                                 segment.Text.Substring(selectionSize.Width + selectionSize.Height);
-                            if (selectionText2 != string.Empty)
+                            if (selectedText != string.Empty)
                             {
-                                float selectionStart = CalculateStringWidth(selectionText1, font);
-                                float width = CalculateStringWidth(selectionText2, font);
-                                text = selectionText2;
+                                float selectionLeft = CalculateStringWidth(textBeforeSelection, font);
+                                float width = CalculateStringWidth(selectedText, font);
+                                text = selectedText;
                                 if (this.showSpacesAndTabs)
                                 {
-                                    text = ReplaceSpaces(selectionText2);
+                                    text = ReplaceSpaces(selectedText);
                                 }
                                 RectangleF selectionRectangle = new RectangleF(
-                                    segment.Left + selectionStart, lineHeight * (segment.Line - startLine), width + 2, 
+                                    segment.Left + selectionLeft, lineHeight * (segment.Line - startLine), width + 2, 
                                     this.lineHeight);                                    
                                 selectionRectangle.Offset(-this.horizontalOffset, 0);
                                 e.Graphics.FillRectangle(this.selectionBrush, selectionRectangle);
@@ -1383,17 +1383,17 @@ namespace Minomex.Editor
                                         int closePosition = EscapedIndexOf(line, descriptor.CloseToken, 
                                             descriptor.EscapeToken, (currentStartLine == i) ? 
                                             Math.Min(j + descriptor.Token.Length, line.Length) : j);
-                                        string text1 = line.Substring(j, 
+                                        string blockText = line.Substring(j, 
                                             closePosition + descriptor.CloseToken.Length - j);
                                         if (i == this.startLine)
                                         {
                                             if (openToCloseTokenIsOpenNow)
                                             {
-                                                text1 = text1.Substring(openToCloseToken.Length);
+                                                blockText = blockText.Substring(openToCloseToken.Length);
                                             }
                                         }
-                                        width = this.CalculateStringWidth(text1, descriptor.Font);
-                                        segment = new Segment(text1, j, i, left, width, descriptor);
+                                        width = this.CalculateStringWidth(blockText, descriptor.Font);
+                                        segment = new Segment(blockText, j, i, left, width, descriptor);
                                         segmentLine.Add(segment);                                        
                                         left += width;
                                         noWord.Remove(0, noWord.Length);
@@ -1463,15 +1463,15 @@ namespace Minomex.Editor
                         {
                             // The rest of the string is searched on its own, so the result found
                             // there is shifted back by the length skipped.
-                            int index2 = EscapedIndexOf(text.Substring(position + closeToken.Length), 
+                            int restPosition = EscapedIndexOf(text.Substring(position + closeToken.Length), 
                                 closeToken, escapeToken, 0);
-                            if (index2 == -1)
+                            if (restPosition == -1)
                             {
                                 return -1;
                             }
                             else
                             {
-                                return position + closeToken.Length + index2;
+                                return position + closeToken.Length + restPosition;
                             }
                         }
                         else
@@ -1603,7 +1603,7 @@ namespace Minomex.Editor
             try
             {
                 this.suspendPainting = true;
-                int numberOfSpaces = 0;
+                int numberOfTabs = 0;
                 if (!this.selection.IsEmpty)
                 {
                     this.DeleteSelection();
@@ -1627,9 +1627,9 @@ namespace Minomex.Editor
                             {
                                 break;
                             }
-                            numberOfSpaces++;
+                            numberOfTabs++;
                         }
-                        for (int i = 0; i < numberOfSpaces; i++)
+                        for (int i = 0; i < numberOfTabs; i++)
                         {
                             builder.Append("\t");
                         }
@@ -1644,7 +1644,7 @@ namespace Minomex.Editor
                 // fileAgent again.
                 this.LoadLines();
                 this.caret.Line++;
-                this.caret.Column = (this.autoIndent) ? numberOfSpaces : 0;
+                this.caret.Column = (this.autoIndent) ? numberOfTabs : 0;
                 this.selection.Clear(this.caret.Line, this.caret.Column);
                 this.suspendPainting = false;
                 this.OnTextModified();
@@ -1699,12 +1699,12 @@ namespace Minomex.Editor
                     for (int i = this.selection.StartLine; i <= Math.Min(this.lines.Length - 1,
                         this.selection.EndLine); i++)
                     {
-                        StringBuilder builder1 = new StringBuilder();
+                        StringBuilder builder = new StringBuilder();
                         if (this.lines[i].StartsWith("\t"))
                         {
-                            builder1.Append(this.lines[i].Substring(1));
-                            this.fileAgent.SetLine(i, builder1.ToString());
-                            this.lines[i] = builder1.ToString();
+                            builder.Append(this.lines[i].Substring(1));
+                            this.fileAgent.SetLine(i, builder.ToString());
+                            this.lines[i] = builder.ToString();
                         }
                     }
                     // Selection columns move one left with the removed tab, never below 0.
@@ -2144,19 +2144,19 @@ namespace Minomex.Editor
                     return;
                 }
 
-                ArrayList lines = new ArrayList();
+                ArrayList pastedLines = new ArrayList();
                 StringReader reader = new StringReader(text);
                 string line = null;
                 // StringReader.ReadLine splits on \r\n, \n and \r, so pasted text with any line
                 // ending gives the same lines.
                 while ((line = reader.ReadLine()) != null)
                 {
-                    lines.Add(line);
+                    pastedLines.Add(line);
                 }
                 // A line break at the end of the text starts one more, empty, line.
                 if (text.EndsWith("\n") || text.EndsWith("\r"))
                 {
-                    lines.Add(string.Empty);
+                    pastedLines.Add(string.Empty);
                 }
                 Rectangle lineRectangle = this.ClientRectangle;
 
@@ -2165,16 +2165,16 @@ namespace Minomex.Editor
                     this.fileAgent.InsertLine(this.caret.Line, "");
                     this.LoadLines();
                 }
-                if (lines.Count == 1)
+                if (pastedLines.Count == 1)
                 {
                     StringBuilder builder = new StringBuilder();
                     builder.Append(this.lines[this.caret.Line].Substring(0, 
                         Math.Min(this.caret.Column, this.lines[this.caret.Line].Length)));
-                    builder.Append((string)lines[0]);
+                    builder.Append((string)pastedLines[0]);
                     builder.Append(this.lines[this.caret.Line].Substring(this.caret.Column));
                     this.fileAgent.SetLine(this.caret.Line, builder.ToString());
                     this.lines[this.caret.Line] = builder.ToString();
-                    this.caret.Column += ((string)lines[0]).ToString().Length;
+                    this.caret.Column += ((string)pastedLines[0]).ToString().Length;
                     this.selection.Clear(this.caret.Line, this.caret.Column);
                     lineRectangle = new Rectangle(0, 
                         (this.caret.Line - this.startLine) * this.lineHeight, this.Width, 
@@ -2185,22 +2185,22 @@ namespace Minomex.Editor
                     StringBuilder builder = new StringBuilder();
                     builder.Append(this.lines[this.caret.Line].Substring(0, 
                         Math.Min(this.caret.Column, this.lines[this.caret.Line].Length)));
-                    builder.Append((string)lines[0]);
+                    builder.Append((string)pastedLines[0]);
                     string remaining = this.lines[this.caret.Line].Substring(
                         Math.Min(this.caret.Column, this.lines[this.caret.Line].Length));
                     this.fileAgent.SetLine(this.caret.Line, builder.ToString());
-                    for (int i = 1; i < lines.Count; i++)
+                    for (int i = 1; i < pastedLines.Count; i++)
                     {
-                        this.fileAgent.InsertLine(this.caret.Line + i, (string)lines[i]);
+                        this.fileAgent.InsertLine(this.caret.Line + i, (string)pastedLines[i]);
                     }
                     // The rest of the line after the caret follows the last pasted line.
-                    this.fileAgent.SetLine(this.caret.Line + lines.Count - 1, 
-                        (string)lines[lines.Count - 1] + remaining);
+                    this.fileAgent.SetLine(this.caret.Line + pastedLines.Count - 1, 
+                        (string)pastedLines[pastedLines.Count - 1] + remaining);
                     this.LoadLines();
                     // For a three-line paste the caret moves two lines down and stands after the
                     // last pasted line.
-                    this.caret.Line += lines.Count - 1;
-                    this.caret.Column = ((string)lines[lines.Count - 1]).Length;
+                    this.caret.Line += pastedLines.Count - 1;
+                    this.caret.Column = ((string)pastedLines[pastedLines.Count - 1]).Length;
                     this.selection.Clear(this.caret.Line, this.caret.Column);
                 }
                 this.OnTextModified();
@@ -2316,10 +2316,10 @@ namespace Minomex.Editor
         {
             set
             {
-                bool owner = value == Editor.MenuStyles.Office;
+                bool ownerDraw = value == Editor.MenuStyles.Office;
                 foreach (MenuItem item in this.contextMenu.MenuItems)
                 {
-                    item.OwnerDraw = owner;
+                    item.OwnerDraw = ownerDraw;
                 }
             }
         }
@@ -2337,15 +2337,15 @@ namespace Minomex.Editor
                 // tabs are shown.
                 tabLength = Math.Max(1, value);
                 StringBuilder builder = new StringBuilder(" ");
-                StringBuilder builder2 = new StringBuilder();
-                builder2.Append('¶');
+                StringBuilder signedBuilder = new StringBuilder();
+                signedBuilder.Append('¶');
                 for (int i = 0; i < tabLength - 1; i++)
                 {
                     builder.Append(" ");
-                    builder2.Append(" ");
+                    signedBuilder.Append(" ");
                 }
                 this.tabString = builder.ToString();
-                this.tabStringSigned = builder2.ToString();
+                this.tabStringSigned = signedBuilder.ToString();
                 this.StopParsing();
                 this.ParseAll();
                 this.Invalidate();
@@ -2720,7 +2720,7 @@ namespace Minomex.Editor
         {
             Graphics g = this.CreateGraphics();
             bool changed = false;
-            bool HorizontalChanged = false;
+            bool horizontalChanged = false;
 
             if ((this.caret.Line < this.startLine) || 
                 (this.caret.Line > this.startLine + this.numberOfVisibleLines - 1))
@@ -2754,10 +2754,10 @@ namespace Minomex.Editor
                 {
                     this.horizontalOffset = (int)lineWidth - this.Width / 2;
                 }                
-                HorizontalChanged = true;
+                horizontalChanged = true;
             }
 
-            if (changed || HorizontalChanged)
+            if (changed || horizontalChanged)
             {
                 this.Invalidate();
                 this.onScroll(this, new EventArgs());
@@ -3119,7 +3119,7 @@ namespace Minomex.Editor
             this.autoCompleteList.Refresh();
         }
 
-        private void HideAutoCompleteForm()
+        private void HideAutoCompleteList()
         {
             this.autoCompleteList.Visible = false;
             this.autoCompleteShown = false;
@@ -3142,17 +3142,17 @@ namespace Minomex.Editor
 
         public void SetAutoCompleteItems(AutoCompleteItem[] items, ImageList imageList)
         {
-            ArrayList items2 = new ArrayList(items);
-            items2.Sort(new CaseInsensitiveComparer());
+            ArrayList sortedItems = new ArrayList(items);
+            sortedItems.Sort(new CaseInsensitiveComparer());
             this.autoCompleteList.ImageList = imageList;
-            this.autoCompleteList.Content = items2;
+            this.autoCompleteList.Content = sortedItems;
         }
 
         /// <summary>
         /// Places the completion list below the caret and keeps it inside the control, flipping it
         /// above the caret when it would pass the bottom.
         /// </summary>
-        private void SetAutoCompleteLocation(bool moveHorizontly)
+        private void SetAutoCompleteLocation(bool moveHorizontally)
         {
             Point editPoint = new Point((int) this.GetPhysicalPosition(this.caret.Line, 
                 this.caret.Column), 
@@ -3174,7 +3174,7 @@ namespace Minomex.Editor
             {
                 r.Y = editPoint.Y - 2 - r.Height;
             }
-            if (!moveHorizontly)
+            if (!moveHorizontally)
             {
                 r.X = this.autoCompleteList.Left;
             }
@@ -3191,7 +3191,7 @@ namespace Minomex.Editor
             AutoCompleteItem item = (AutoCompleteItem) autoCompleteList.SelectedItem;            
             if (item == null)
             {
-                this.HideAutoCompleteForm();
+                this.HideAutoCompleteList();
                 return;
             }
             this.suspendPainting = true;            
@@ -3215,7 +3215,7 @@ namespace Minomex.Editor
             this.caret.Column += item.Label.Length - token.Length;
             this.selection.Clear(this.caret.Line, this.caret.Column);
             this.suspendPainting = false;
-            this.HideAutoCompleteForm();
+            this.HideAutoCompleteList();
             this.Invalidate();
             this.OnTextModified();
         }
@@ -3243,10 +3243,10 @@ namespace Minomex.Editor
                     lastIndex++;
                 }
 
-                int tokenLength = this.caret.Column;
-                if (tokenLength > lastIndex)
+                int tokenEnd = this.caret.Column;
+                if (tokenEnd > lastIndex)
                 {
-                    token = line.Substring(lastIndex, tokenLength- lastIndex);
+                    token = line.Substring(lastIndex, tokenEnd - lastIndex);
                 }
             }
             return token;
@@ -3271,7 +3271,7 @@ namespace Minomex.Editor
             this.Paste();
         }
 
-        private void autoCompleteForm_KeyPress(object sender, KeyPressEventArgs e)
+        private void autoCompleteList_KeyPress(object sender, KeyPressEventArgs e)
         {
             this.OnKeyPress(e);
         }
