@@ -250,14 +250,13 @@ namespace Minomex.Editor
         }
         
         /// <summary>
-        /// A font counts as monospaced when five 'm' and five 'i' have the same width. The font
-        /// argument is not used; the measurement always uses defaultFont.
+        /// A font counts as monospaced when five 'm' and five 'i' have the same width.
         /// </summary>
         private bool IsMonospaced(Font font)
         {
-            SizeF wideSize = this.controlGraphics.MeasureString("mmmmm", this.defaultFont, 1000000, 
+            SizeF wideSize = this.controlGraphics.MeasureString("mmmmm", font, 1000000, 
                 this.textPaintingFormat);
-            SizeF narrowSize = this.controlGraphics.MeasureString("iiiii", this.defaultFont, 1000000, 
+            SizeF narrowSize = this.controlGraphics.MeasureString("iiiii", font, 1000000, 
                 this.textPaintingFormat);
 
             return (narrowSize.Width == wideSize.Width);
@@ -595,8 +594,8 @@ namespace Minomex.Editor
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
             Keys key = (keyData & Keys.KeyCode);
-            bool shiftDown = ((int) keyData & (int)Keys.Shift) == (int)Keys.Shift;
-            bool ctrlDown = ((int) keyData & (int)Keys.Control) == (int)Keys.Control;
+            bool shiftDown = (keyData & Keys.Shift) == Keys.Shift;
+            bool ctrlDown = (keyData & Keys.Control) == Keys.Control;
 
             switch (key)
             {
@@ -939,8 +938,6 @@ namespace Minomex.Editor
                         {
                             string textBeforeSelection = segment.Text.Substring(0, selectionSize.Width);
                             string selectedText = segment.Text.Substring(selectionSize.Width, selectionSize.Height);
-                            string selectionText3 = 
-                                segment.Text.Substring(selectionSize.Width + selectionSize.Height);
                             if (selectedText != string.Empty)
                             {
                                 float selectionLeft = CalculateStringWidth(textBeforeSelection, font);
@@ -1148,7 +1145,7 @@ namespace Minomex.Editor
 
                 // The prefix is only added to the first visible line; it is stripped again from
                 // the segment text further down so columns and widths stay those of the real line.
-                string line = (i == this.startLine) && (openToCloseTokenIsOpenNow != false) ? 
+                string line = (i == this.startLine) && openToCloseTokenIsOpenNow ? 
                     openToCloseToken + lines[i] : lines[i];
                 float left = leftOffset;
                 ArrayList segmentLine = new ArrayList();
@@ -1333,7 +1330,7 @@ namespace Minomex.Editor
                                         {
                                             lineChanged = true;
                                             string text;
-                                            if (i == this.startLine && openToCloseTokenIsOpenNow != false)
+                                            if (i == this.startLine && openToCloseTokenIsOpenNow)
                                             {
                                                 text = line.Substring(j).Substring(openToCloseToken.Length);
                                             }
@@ -1557,15 +1554,11 @@ namespace Minomex.Editor
             }
             this.PrepareUndo();
             this.suspendPainting = true;
-            Rectangle lineRectangle = new Rectangle(0, 
-                (this.caret.Line - this.startLine) * this.lineHeight, this.Width, 
-                this.lineHeight);
             if (!this.selection.IsEmpty)
             {
                 this.DeleteSelection();
                 this.caret.Line = this.selection.StartLine;
                 this.caret.Column = this.selection.StartColumn;
-                lineRectangle = this.ClientRectangle;
             }
             if (this.caret.Line == this.lines.Length)
             {                
@@ -1787,15 +1780,11 @@ namespace Minomex.Editor
             try
             {
                 this.suspendPainting = true;
-                Rectangle lineRectangle = new Rectangle(0, 
-                    (this.caret.Line - this.startLine) * this.lineHeight, this.Width, 
-                    this.lineHeight);
                 if (!this.selection.IsEmpty)
                 {
                     this.DeleteSelection();
                     this.caret.Line = this.selection.StartLine;
                     this.caret.Column = this.selection.StartColumn;
-                    lineRectangle = this.ClientRectangle;
                 }
                 else
                 {
@@ -1822,7 +1811,6 @@ namespace Minomex.Editor
                         this.caret.Line--;
                         this.caret.Column = length;
                         this.selection.Clear(this.caret.Line, this.caret.Column);
-                        lineRectangle = this.ClientRectangle;
                     }
                     else
                     {
@@ -2017,15 +2005,11 @@ namespace Minomex.Editor
         {
             this.suspendPainting = true;
 
-            Rectangle lineRectangle = new Rectangle(0, 
-                (this.caret.Line - this.startLine) * this.lineHeight, this.Width, 
-                this.lineHeight);
             if (!this.selection.IsEmpty)
             {
                 this.DeleteSelection();
                 this.caret.Line = this.selection.StartLine;
                 this.caret.Column = this.selection.StartColumn;
-                lineRectangle = this.ClientRectangle;
             }
             else
             {
@@ -2048,7 +2032,6 @@ namespace Minomex.Editor
                     this.fileAgent.RemoveLine(this.caret.Line + 1);
                     this.fileAgent.SetLine(this.caret.Line, builder.ToString());
                     this.LoadLines();
-                    lineRectangle = this.ClientRectangle;
                 }
                 else
                 {
@@ -2174,7 +2157,7 @@ namespace Minomex.Editor
                     builder.Append(this.lines[this.caret.Line].Substring(this.caret.Column));
                     this.fileAgent.SetLine(this.caret.Line, builder.ToString());
                     this.lines[this.caret.Line] = builder.ToString();
-                    this.caret.Column += ((string)pastedLines[0]).ToString().Length;
+                    this.caret.Column += ((string)pastedLines[0]).Length;
                     this.selection.Clear(this.caret.Line, this.caret.Column);
                     lineRectangle = new Rectangle(0, 
                         (this.caret.Line - this.startLine) * this.lineHeight, this.Width, 
@@ -2778,15 +2761,12 @@ namespace Minomex.Editor
             {
                 return 0;
             }
-            Graphics g = this.CreateGraphics();
-
             float maximumWidth = 0;
             for (int i = this.startLine; i <= Math.Min(this.lines.Length - 1, 
                 this.startLine + this.numberOfVisibleLines - 1); i++)
             {
                 maximumWidth = Math.Max(maximumWidth, this.GetPhysicalPosition(i, this.lines[i].Length));
             }
-            g.Dispose();
             return (int)maximumWidth + 10;
         }
 
@@ -2839,7 +2819,6 @@ namespace Minomex.Editor
         /// </summary>
         private bool IsCaretVisible()
         {
-            Graphics g = this.CreateGraphics();
             bool visibleVertical = true;
             bool visibleHorizontal = true;
             if ((this.caret.Line < this.startLine) || (this.caret.Line > this.startLine + this.numberOfVisibleLines - 1))
@@ -2852,7 +2831,6 @@ namespace Minomex.Editor
             {
                 visibleHorizontal = false;
             }
-            g.Dispose();
             return visibleVertical && visibleHorizontal;
         }
 
@@ -2887,15 +2865,13 @@ namespace Minomex.Editor
         {
             line = this.startLine + y / lineHeight;
             line = Math.Max(0, Math.Min(line, this.lines.Length));            
-            Graphics g = this.CreateGraphics();
-            g.Dispose();
             if (line == this.lines.Length)
             {
                 column = 0;
                 return;
             }
             
-            ArrayList segmentLine = (ArrayList)this.segments[line];
+            ArrayList segmentLine = this.segments[line];
             column = 0;
             foreach (Segment segment in segmentLine)
             {
@@ -3012,8 +2988,7 @@ namespace Minomex.Editor
                 {
                     CharacterRange[] ranges = new CharacterRange[]{new CharacterRange(0, tabbedLength)};
                     measuringFormat.SetMeasurableCharacterRanges(ranges);									
-                    Region [] stringRegions = new Region[1];
-                    stringRegions = this.controlGraphics.MeasureCharacterRanges(tabbedText, font, 
+                    Region[] stringRegions = this.controlGraphics.MeasureCharacterRanges(tabbedText, font, 
                         formatRectangle, measuringFormat);
 									 
                     // The right edge of the measured range's bounds is used as the width, so any
@@ -3078,11 +3053,11 @@ namespace Minomex.Editor
 			{
 				return x;
 			}
-			if ((ArrayList)this.segments[line] == null)
+			if (this.segments[line] == null)
 			{
 				return 0;
 			}
-			foreach (Segment segment in (ArrayList)this.segments[line])
+			foreach (Segment segment in this.segments[line])
 			{
 				if ((textPosition + segment.TextWidth) <= column)
 				{
@@ -3207,9 +3182,7 @@ namespace Minomex.Editor
             }
             else
             {
-                StringBuilder builder = new StringBuilder();
-                builder.Append(item.Label);
-                this.fileAgent.InsertLine(this.caret.Line, builder.ToString());
+                this.fileAgent.InsertLine(this.caret.Line, item.Label);
                 this.LoadLines();
             }
             this.caret.Column += item.Label.Length - token.Length;
@@ -3359,7 +3332,7 @@ namespace Minomex.Editor
             {
                 font = Brushes.LightGray;
                 e.Graphics.FillRectangle(this.menuBackgroundBrush, e.Bounds);
-                e.Graphics.FillRectangle(this.menuSideBrush, e.Bounds.Left, e.Bounds.Top, sideWidth = 20, 
+                e.Graphics.FillRectangle(this.menuSideBrush, e.Bounds.Left, e.Bounds.Top, sideWidth, 
                     e.Bounds.Height);
                 e.Graphics.DrawLine(Pens.DarkGray, sideWidth + 4, e.Bounds.Top + e.Bounds.Height / 2, 
                     e.Bounds.Right, e.Bounds.Top + e.Bounds.Height / 2);
@@ -3471,14 +3444,7 @@ namespace Minomex.Editor
             // Separators are 6 pixels high and other items 20, matching the 16-pixel icons drawn
             // with a 2-pixel margin.
             e.ItemHeight = (item.Text == "-") ? 6 : 20;
-            if (item.ShowShortcut && (item.Shortcut != Shortcut.None))
-            {
-                e.ItemWidth = 120;
-            }
-            else
-            {
-                e.ItemWidth = 120;
-            }
+            e.ItemWidth = 120;
         }
 
         #endregion
