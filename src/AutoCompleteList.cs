@@ -230,8 +230,7 @@ namespace Minomex.Editor
 			{
 				// The list must be hosted directly in an EditBox; any other parent makes this cast
 				// throw.
-				EditBox eb = ((EditBox)this.Parent);
-				eb.AcceptAutoCompleteItem();
+				((EditBox)this.Parent).AcceptAutoCompleteItem();
 			}
 		}
 

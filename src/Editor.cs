@@ -462,8 +462,7 @@ namespace Minomex.Editor
 				// Scrolling down stops half a LargeChange short of Maximum: Maximum 81 and
 				// LargeChange 10 give at most 76. Math.Max keeps the result at 0 or more when
 				// Maximum is small.
-				int tmp = Math.Min(verticalScroll.Maximum - verticalScroll.LargeChange/2, verticalScroll.Value - lines);
-				verticalScroll.Value = Math.Max(0, tmp);
+				verticalScroll.Value = Math.Max(0, Math.Min(verticalScroll.Maximum - verticalScroll.LargeChange/2, verticalScroll.Value - lines));
 			}
 		}
 
@@ -722,27 +721,25 @@ namespace Minomex.Editor
 				return string.Empty;
 			}
 			string line = editBox.Lines[editBox.CaretLine];
-			string ret = "";
+			string word = "";
 			// n is the caret column, or the line length when the caret is past the line end.
 			// Example: "int foo" with caret at 7 collects "oof ", which reverses and trims to
 			// "foo". A caret at column 0 or 1 returns "".
 			int n = (line.Length > editBox.CaretColumn) ? editBox.CaretColumn : line.Length;
 			if (n > 1)
 			{
-				string s = "";
-				char p = '\x0';
-				while (p != ' ' && p != '\n' && n > 0) // avoid problem when clicking down
+				char character = '\x0';
+				while (character != ' ' && character != '\n' && n > 0) // avoid problem when clicking down
 				{
 					n--;
-					s = line.Substring(n,1);
-					p = s[0];
-					ret += p;
+					character = line[n];
+					word += character;
 				}
-				char[] t = ret.ToCharArray();
-				Array.Reverse (t);
-				ret = new string (t);
+				char[] characters = word.ToCharArray();
+				Array.Reverse (characters);
+				word = new string (characters);
 			}
-			return ret.Trim();
+			return word.Trim();
 		}
 
 		public string FindLastToken(int offset)
@@ -766,35 +763,33 @@ namespace Minomex.Editor
 				return string.Empty;
 			}
 
-			ArrayList arr = (ignoreChars == null)?new ArrayList():new ArrayList(ignoreChars);
+			ArrayList ignoreList = (ignoreChars == null)?new ArrayList():new ArrayList(ignoreChars);
 
 			string line = editBox.Lines[editBox.CaretLine];
-			string ret = "";
+			string token = "";
 			int n = editBox.CaretColumn - offset;
 			// caret minus offset must be at least 2, so a token starting at column 1 is not
 			// returned.
 			if (n > 1)
 			{
-				string s = "";
 				n--;
-				char p = line.Substring(n,1)[0];
+				char character = line[n];
 				// A character in ignoreChars stays in the token even if it is a separator.
 				// Example: with '.' a separator and ignored, "a.b" with caret at 3 returns "a.b".
-				while ((arr.Contains(p) || !editBox.Separators.Contains(p)) && n > -1) // avoid problem when clicking down
+				while ((ignoreList.Contains(character) || !editBox.Separators.Contains(character)) && n > -1) // avoid problem when clicking down
 				{
-					ret += p;
+					token += character;
 					n--;
 					if (n < 0)
 						break;
 
-					s = line.Substring(n,1);
-					p = s[0];
+					character = line[n];
 				}
-				char[] t = ret.ToCharArray();
-				Array.Reverse (t);
-				ret = new string (t);
+				char[] characters = token.ToCharArray();
+				Array.Reverse (characters);
+				token = new string (characters);
 			}
-			return ret.Trim();
+			return token.Trim();
 		}
 
 		/// <summary>

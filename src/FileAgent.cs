@@ -79,8 +79,7 @@ namespace Minomex.Editor
 			// An out-of-range start gives an empty array instead of throwing.
 			if (startIndex < 0 || startIndex >= totalLines)
 			{
-				string[] retVal = new string[0];
-				return retVal;
+				return new string[0];
 			}
 
 			// The count is clipped to the lines left: 10 lines, start 8 and length 5 return 2.
