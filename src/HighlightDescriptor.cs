@@ -26,13 +26,13 @@ namespace Minomex.Editor
 		/// <summary>
 		/// Highlight descriptor that only supports Case sensitive words
 		/// </summary>
-		public HighlightDescriptor(string token, Color color, Font font, DescriptorType descriptorType, DescriptorRecognition dr, bool useForAutoComplete)
+		public HighlightDescriptor(string token, Color color, Font font, DescriptorType descriptorType, DescriptorRecognition descriptorRecognition, bool useForAutoComplete)
 		{
 			Color = color;
 			Font = font;
 			Token = token;
 			DescriptorType = descriptorType;
-			DescriptorRecognition = dr;
+			DescriptorRecognition = descriptorRecognition;
 			// Single-token descriptors have a null CloseToken; the constructors taking closeToken
 			// overwrite it.
 			this.CloseToken = null;
@@ -40,8 +40,8 @@ namespace Minomex.Editor
 		}
 
 		
-		public HighlightDescriptor(string token, string closeToken, string escapeToken, Color color, Font font, DescriptorType descriptorType, DescriptorRecognition dr, bool useForAutoComplete)
-			: this(token, color, font, descriptorType, dr, useForAutoComplete)
+		public HighlightDescriptor(string token, string closeToken, string escapeToken, Color color, Font font, DescriptorType descriptorType, DescriptorRecognition descriptorRecognition, bool useForAutoComplete)
+			: this(token, color, font, descriptorType, descriptorRecognition, useForAutoComplete)
 		{
 			this.CloseToken = closeToken;
 			EscapeToken = escapeToken;
@@ -50,23 +50,23 @@ namespace Minomex.Editor
 		/// <summary>
 		/// Passes an empty escape token.
 		/// </summary>
-		public HighlightDescriptor(string token, string closeToken, Color color, Font font, DescriptorType descriptorType, DescriptorRecognition dr, bool useForAutoComplete)
-			: this(token, closeToken, string.Empty, color, font, descriptorType, dr, useForAutoComplete)
+		public HighlightDescriptor(string token, string closeToken, Color color, Font font, DescriptorType descriptorType, DescriptorRecognition descriptorRecognition, bool useForAutoComplete)
+			: this(token, closeToken, string.Empty, color, font, descriptorType, descriptorRecognition, useForAutoComplete)
 		{
 		}
 
 		/// <summary>
 		/// This overload leaves EscapeToken empty while setting case sensitivity.
 		/// </summary>
-		public HighlightDescriptor(string token, string closeToken, Color color, Font font, DescriptorType descriptorType, DescriptorRecognition dr,bool useForAutoComplete, bool caseSensitive)
-			: this(token, color, font, descriptorType, dr, useForAutoComplete)
+		public HighlightDescriptor(string token, string closeToken, Color color, Font font, DescriptorType descriptorType, DescriptorRecognition descriptorRecognition,bool useForAutoComplete, bool caseSensitive)
+			: this(token, color, font, descriptorType, descriptorRecognition, useForAutoComplete)
 		{
 			this.CloseToken = closeToken;
 			this.CaseSensitive = caseSensitive;
 		}
 
-		public HighlightDescriptor(string token, Color color, Font font, DescriptorType descriptorType, DescriptorRecognition dr, bool useForAutoComplete, bool caseSensitive)
-			: this(token, color, font, descriptorType, dr, useForAutoComplete)
+		public HighlightDescriptor(string token, Color color, Font font, DescriptorType descriptorType, DescriptorRecognition descriptorRecognition, bool useForAutoComplete, bool caseSensitive)
+			: this(token, color, font, descriptorType, descriptorRecognition, useForAutoComplete)
 		{
 			this.CaseSensitive = caseSensitive;
 		}
