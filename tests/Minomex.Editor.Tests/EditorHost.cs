@@ -59,6 +59,14 @@ namespace Minomex.Editor.Tests
 			return Box.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Box);
 		}
 
+		/// <summary>
+		/// The value of an internal object's public property, such as a Segment's Text.
+		/// </summary>
+		public static object Get(object item, string property)
+		{
+			return item.GetType().GetProperty(property).GetValue(item, null);
+		}
+
 		private void Send(int msg, IntPtr wParam, IntPtr lParam)
 		{
 			Message message = Message.Create(Box.Handle, msg, wParam, lParam);

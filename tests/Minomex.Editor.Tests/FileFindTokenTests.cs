@@ -95,10 +95,10 @@ namespace Minomex.Editor.Tests
 				Assert.Equal(new int[] { 1, 5 }, new int[] { host.Editor.Line, host.Editor.Column });
 				Assert.Equal(8, host.Editor.Find("two", first + 1));
 				Assert.Equal(new int[] { 2, 1 }, new int[] { host.Editor.Line, host.Editor.Column });
-				Assert.False((bool)host.Field("marker").GetType().GetProperty("IsEmpty").GetValue(host.Field("marker"), null));
+				Assert.False((bool)EditorHost.Get(host.Field("marker"), "IsEmpty"));
 
 				Assert.Equal(-1, host.Editor.Find("three", 0));
-				Assert.True((bool)host.Field("marker").GetType().GetProperty("IsEmpty").GetValue(host.Field("marker"), null));
+				Assert.True((bool)EditorHost.Get(host.Field("marker"), "IsEmpty"));
 
 				Assert.Equal(2, host.Editor.Replace("two", "2"));
 				Assert.Equal("one 2\n2\n", host.Editor.Text);

@@ -37,16 +37,11 @@ namespace Minomex.Editor.Tests
 			string result = "";
 			foreach (object segment in ((ArrayList[])host.Field("segments"))[line])
 			{
-				object descriptor = Get(segment, "HighlightDescriptor");
-				result += "[" + Get(segment, "Text") + ":" + 
+				object descriptor = EditorHost.Get(segment, "HighlightDescriptor");
+				result += "[" + EditorHost.Get(segment, "Text") + ":" + 
 					(descriptor == null ? "" : ((Color)descriptor.GetType().GetField("Color").GetValue(descriptor)).Name) + "]";
 			}
 			return result;
-		}
-
-		private static object Get(object item, string property)
-		{
-			return item.GetType().GetProperty(property).GetValue(item, null);
 		}
 
 		[Fact]
